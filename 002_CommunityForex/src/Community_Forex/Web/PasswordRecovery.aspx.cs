@@ -1,0 +1,128 @@
+using System;
+using System.Configuration;
+using System.Data;
+using System.Linq;
+using System.Web;
+using System.Web.Security;
+using System.Web.UI;
+using System.Web.UI.HtmlControls;
+using System.Web.UI.WebControls;
+using System.Web.UI.WebControls.WebParts;
+using System.Data.SqlClient;
+using System.Net;
+using System.Net.Mail;
+
+public partial class PasswordRecovery : System.Web.UI.Page
+{
+
+    protected void Page_Load(object sender, EventArgs e)
+    {
+        lblMessage.Visible = false;
+    }
+
+    protected void Button1_Click(object sender, EventArgs e)
+    {
+        String strConnString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
+        SqlConnection DatabaseConnection = new SqlConnection(strConnString);
+
+        String passpolicy = "Select PasswordLength from GlobalSetting";
+
+        SqlCommand getLength = new SqlCommand(passpolicy, DatabaseConnection);
+        
+        DatabaseConnection.Open();
+        String passLength = getLength.ExecuteScalar().ToString();
+        int passwordLength = Convert.ToInt16(passLength);
+
+        RandomPasswordGenerator RPG = new RandomPasswordGenerator();
+        String RandomPassword = RPG.CreateRandomPassword(passwordLength);
+
+        String strSQL = "SELECT UserName,Hash FROM [User] WHERE EmailAddress = @Email";
+        SqlCommand DatabaseCommand = new SqlCommand(strSQL, DatabaseConnection);
+        SqlParameter emailParam = new SqlParameter("@Email", System.Data.SqlDbType.VarChar, 50);
+        emailParam.Value = txtEmail.Text.Trim().ToString();
+
+        DatabaseCommand.Parameters.Add(emailParam);
+
+        DataSet ds = new DataSet();
+        SqlDataAdapter sda = new SqlDataAdapter(DatabaseCommand);
+        sda.Fill(ds);
+
+        DatabaseConnection.Close();
+
+        try
+        {
+            if (ds.Tables[0].Rows.Count > 0)
+            {
+                MailMessage msg = new MailMessage();
+                msg.To.Add(txtEmail.Text.ToString());
+                msg.From = new MailAddress("noreply@mailhost.example");
+                msg.Subject = "Forgot User ID/Password Information";
+
+                msg.Body = "Username: "
+                  + ds.Tables[0].Rows[0]["UserName"]
+                  + "<br><br>Password: "
+                  + RandomPassword
+                  + "<br><br>";
+
+                msg.IsBodyHtml = true;
+
+                SmtpClient client = new SmtpClient();
+                client.Host = "smtp.live.com";
+                client.Port = 587;
+                client.EnableSsl = true;
+                client.Credentials = new NetworkCredential("noreply@mailhost.example", "<smtp-password>");
+
+                client.Send(msg);
+
+                lblMessage.Visible = true;
+                lblMessage.Text = "Account Information is sent to your Email Address";
+                lblMessage.ForeColor = System.Drawing.Color.Green;
+                Response.Write("<script language='javascript'>alert('Account Information is sent to your Email Address.');window.location.href='PasswordRecovery.aspx'</script>");
+                String history = "INSERT INTO [PasswordHistory] (userName,changeDate,hash,hash2) VALUES (@userName, @changedate, @hash,@hash2 )";
+                SqlCommand hCommand = new SqlCommand(history, DatabaseConnection);
+                hCommand.Parameters.AddWithValue("@userName", ds.Tables[0].Rows[0]["Username"].ToString());
+
+                SqlParameter datechange = new SqlParameter("@changedate", System.Data.SqlDbType.DateTime);
+                datechange.Value = DateTime.Now;
+                hCommand.Parameters.Add(datechange);
+
+                SqlParameter pass = new SqlParameter("@hash2", System.Data.SqlDbType.VarChar);
+                pass.Value = RandomPassword;
+                hCommand.Parameters.Add(pass);
+
+                String encryptedPassword = SSTCryptographer.Encrypt(RandomPassword, "SampleKey");
+
+                String strSQL2 = "Update [User] set IsAccountLocked='" + false + "', hash=@hash, hash2=@hash2"
+                    + " where UserName=@UserName";
+
+                SqlCommand DatabaseCommand2 = new SqlCommand(strSQL2, DatabaseConnection);
+                DatabaseCommand2.Parameters.AddWithValue("@hash", encryptedPassword);
+                DatabaseCommand2.Parameters.AddWithValue("@hash2", RandomPassword);
+                DatabaseCommand2.Parameters.AddWithValue("@UserName", ds.Tables[0].Rows[0]["Username"].ToString());
+
+                SqlParameter encPass = new SqlParameter("@hash", System.Data.SqlDbType.VarChar);
+                encPass.Value = encryptedPassword;
+                hCommand.Parameters.Add(encPass);
+
+                DatabaseConnection.Open();
+                DatabaseCommand2.ExecuteNonQuery();
+                hCommand.ExecuteNonQuery();
+
+                DatabaseConnection.Close();
+            }
+            else
+            {
+                lblMessage.Visible = true;
+                lblMessage.Text = "Email Address Not Registered or Found";
+                lblMessage.ForeColor = System.Drawing.Color.Red;
+            }
+
+        }
+        catch (Exception err)
+        {
+            lblMessage.Visible = true;
+            lblMessage.Text = "Email failed to send " + err.ToString();
+            lblMessage.ForeColor = System.Drawing.Color.Red;
+        }
+    }
+}
