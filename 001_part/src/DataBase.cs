@@ -21,7 +21,7 @@ public class DataBase
     // This constructor sets up the connection object, but doesn't open it yet
     public DataBase()
     {
-        string connectionString = "Data Source=.\\SQLEXPRESS;Integrated Security=true;Initial Catalog=stockmarket;";
+        string connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
         mySqlConnection = new SqlConnection(connectionString);
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.HtmlControls;
-using System.Web.UI.DataVisualization.Charting;
 using System.Data.SqlClient;
 using System.Web.Script.Serialization;
 

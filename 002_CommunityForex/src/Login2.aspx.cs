@@ -10,6 +10,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 using System.Data.SqlClient;
+using SSTCryptography;
 
 public partial class Login2 : System.Web.UI.Page
 {

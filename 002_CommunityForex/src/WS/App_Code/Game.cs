@@ -1,0 +1,10 @@
+using System.Web;
+
+public class Game
+{
+    public Game()
+    {
+    }
+    public string StartDate { get; set; }
+    public string EndDate { get; set; }
+}
