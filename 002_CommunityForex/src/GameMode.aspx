@@ -1,0 +1,23 @@
+<%@ Page Title="Game" Language="C#" MasterPageFile="~/Site.master" CodeBehind="StockGame/GameMode.aspx.cs" Inherits="GameMode" %>
+<asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
+    <h2><asp:Label ID="Label1" runat="server" Text="Game Mode" /></h2>
+    <asp:Panel ID="Panel1" runat="server">
+        <p><asp:Label ID="Label2" runat="server" Text="Choose a game to play in (one at a time). Leaving a game removes your transactions and holdings in it." /></p>
+        <asp:Label ID="Label3" runat="server" Text="Game: " />
+        <asp:DropDownList ID="Gamelist" runat="server" />
+        <asp:Button ID="Button1" runat="server" Text="Join" OnClick="Button1_Click" />
+        <p><asp:Label ID="lblGameModeMessage" runat="server" ForeColor="Red" /></p>
+    </asp:Panel>
+    <h3>Games</h3>
+    <asp:GridView ID="GridViewGames" runat="server" EnableViewState="false" DataSourceID="SqlDataSourceGames" AutoGenerateColumns="false" CellPadding="4">
+        <Columns>
+            <asp:BoundField DataField="GameName" HeaderText="Game" />
+            <asp:BoundField DataField="Category" HeaderText="Category" />
+            <asp:BoundField DataField="GameElapsedDate" HeaderText="Game date" DataFormatString="{0:yyyy-MM-dd}" />
+            <asp:BoundField DataField="GameElapsedSpeed" HeaderText="Seconds per week" />
+            <asp:BoundField DataField="GameAllowedUser" HeaderText="Free slots" />
+        </Columns>
+    </asp:GridView>
+    <asp:SqlDataSource ID="SqlDataSourceGames" runat="server" ConnectionString="<%$ ConnectionStrings:stockmarketConnectionString %>"
+        SelectCommand="SELECT g.GameID, g.GameName, c.Category, g.GameElapsedDate, g.GameElapsedSpeed, g.GameAllowedUser FROM Game g INNER JOIN SimulationCategory c ON c.CategoryID = g.CategoryID ORDER BY g.GameID" />
+</asp:Content>
