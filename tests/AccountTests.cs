@@ -6,15 +6,6 @@ public class AccountTests
 {
     private const string Password = "Secret#1x";
 
-    private static WebSite LoggedIn(out string user)
-    {
-        WebSite site = new WebSite();
-        user = WebSite.NewUserName();
-        site.Register(user, Password);
-        site.LogIn(user, Password);
-        return site;
-    }
-
     [Fact]
     public void RegisterGivesTheInitialAmountAndTheReferrerItsBonus()
     {
@@ -49,7 +40,7 @@ public class AccountTests
     public void LogInLeadsToTheHomePageAndLogOutBackToLogIn()
     {
         string user;
-        WebSite site = LoggedIn(out user);
+        WebSite site = WebSite.NewUser(Password, out user);
         Assert.EndsWith("/Default.aspx", site.Url);
         Assert.NotNull(TestDatabase.Scalar("SELECT LastLoginDate FROM [User] WHERE UserName=@u", "@u", user));
 
@@ -116,7 +107,7 @@ public class AccountTests
     public void ChangePasswordRefusesTheCurrentOnesMistakesAndARecentPassword()
     {
         string user;
-        WebSite site = LoggedIn(out user);
+        WebSite site = WebSite.NewUser(Password, out user);
         site.Get("Change Password.aspx");
         Assert.Contains("Wrong password", site.Post("CurrentPassword", "Wrong#123", "NewPassword", "Other#2y", "ConfirmPassword", "Other#2y", "btnSubmit", "Change Password"));
         Assert.Contains("Password length needs to be 8", site.Post("CurrentPassword", Password, "NewPassword", "Ot#2y", "ConfirmPassword", "Ot#2y", "btnSubmit", "Change Password"));
@@ -133,7 +124,7 @@ public class AccountTests
     public void ProfileShowsTheUserAndUpdateKeepsEmailsUnique()
     {
         string user, other;
-        WebSite site = LoggedIn(out user);
+        WebSite site = WebSite.NewUser(Password, out user);
         new WebSite().Register(other = WebSite.NewUserName(), Password);
         site.Get("UserProfile.aspx");
         Assert.Contains(user + "@example.com", site.Html);

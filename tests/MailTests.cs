@@ -23,15 +23,6 @@ public class MailTests
         return Directory.GetFiles(MailFolder(), "*.eml").Select(File.ReadAllText).Where(m => to.IsMatch(m)).ToArray();
     }
 
-    private static WebSite LoggedIn(out string user)
-    {
-        WebSite site = new WebSite();
-        user = WebSite.NewUserName();
-        site.Register(user, Password);
-        site.LogIn(user, Password);
-        return site;
-    }
-
     [Fact]
     public void PasswordRecoveryMailsANewPasswordThatUnlocksTheAccount()
     {
@@ -71,7 +62,7 @@ public class MailTests
     public void ContactStoresTheFeedbackAndMailsTheAdmin()
     {
         string user;
-        WebSite site = LoggedIn(out user);
+        WebSite site = WebSite.NewUser(Password, out user);
         string description = "The chart of " + user + " does not load", email = user + "@example.com";
         site.Get("Contact Us.aspx");
         site.Post("DropDownListCategory", "Technical Problem", "txtDescription", description, "txtEmail", email, "ButtonSubmit", "Submit");
@@ -90,7 +81,7 @@ public class MailTests
     public void ReferralMailsEachAddressTheUsersReferralCode()
     {
         string user;
-        WebSite site = LoggedIn(out user);
+        WebSite site = WebSite.NewUser(Password, out user);
         string code = (string)TestDatabase.Scalar("SELECT ReferalCode FROM [User] WHERE UserName=@u", "@u", user);
         string[] friends = { "f1" + user + "@example.com", "f2" + user + "@example.com" };
         site.Get("Referal.aspx");
@@ -109,7 +100,7 @@ public class MailTests
     public void ReferralListsRefusedAddressesAsSentUnsuccessfully()
     {
         string user;
-        WebSite site = LoggedIn(out user);
+        WebSite site = WebSite.NewUser(Password, out user);
         string good = "f1" + user + "@example.com", noAt = "f2" + user;
         site.Get("Referal.aspx");
         site.Post("Email_TextBox", noAt + "," + good, "Button1", "Send Invitations");

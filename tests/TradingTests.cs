@@ -13,10 +13,7 @@ public class TradingTests
     // a new player, logged in, and in the game unless game is 0 (test players stay: keep the game from filling up)
     private static WebSite Player(out string user, int game = 1)
     {
-        WebSite site = new WebSite();
-        user = WebSite.NewUserName();
-        site.Register(user, Password);
-        site.LogIn(user, Password);
+        WebSite site = WebSite.NewUser(Password, out user);
         if (game > 0)
         {
             TestDatabase.Scalar("UPDATE Game SET GameAllowedUser = 10 WHERE GameID = @g AND GameAllowedUser < 2", "@g", game);

@@ -19,6 +19,16 @@ public class WebSite
         return "u" + Guid.NewGuid().ToString("N").Substring(0, 12);
     }
 
+    // A new user, registered and logged in.
+    public static WebSite NewUser(string password, out string user)
+    {
+        WebSite site = new WebSite();
+        user = NewUserName();
+        site.Register(user, password);
+        site.LogIn(user, password);
+        return site;
+    }
+
     // Registers through Registration.aspx; the email is the user name's unless given.
     public string Register(string user, string password, string email = null, string referalCode = "")
     {
