@@ -8,16 +8,4 @@
         <asp:Button ID="Button1" runat="server" Text="Join" OnClick="Button1_Click" />
         <p><asp:Label ID="lblGameModeMessage" runat="server" ForeColor="Red" /></p>
     </asp:Panel>
-    <h3>Games</h3>
-    <asp:GridView ID="GridViewGames" runat="server" EnableViewState="false" DataSourceID="SqlDataSourceGames" AutoGenerateColumns="false" CellPadding="4">
-        <Columns>
-            <asp:BoundField DataField="GameName" HeaderText="Game" />
-            <asp:BoundField DataField="Category" HeaderText="Category" />
-            <asp:BoundField DataField="GameElapsedDate" HeaderText="Game date" DataFormatString="{0:yyyy-MM-dd}" />
-            <asp:BoundField DataField="GameElapsedSpeed" HeaderText="Seconds per week" />
-            <asp:BoundField DataField="GameAllowedUser" HeaderText="Free slots" />
-        </Columns>
-    </asp:GridView>
-    <asp:SqlDataSource ID="SqlDataSourceGames" runat="server" ConnectionString="<%$ ConnectionStrings:stockmarketConnectionString %>"
-        SelectCommand="SELECT g.GameID, g.GameName, c.Category, g.GameElapsedDate, g.GameElapsedSpeed, g.GameAllowedUser FROM Game g INNER JOIN SimulationCategory c ON c.CategoryID = g.CategoryID ORDER BY g.GameID" />
 </asp:Content>
