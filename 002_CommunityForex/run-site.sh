@@ -11,11 +11,11 @@ mkdir -p "$data"
 bash "$top/stubs/start-db"
 bash "$top/stubs/start-smtp"
 if ! (exec 3<>/dev/tcp/127.0.0.1/$fcgi_port) 2>/dev/null; then
-    (cd "$here/src" && setsid fastcgi-mono-server4 --applications=/:"$here/src" --socket=tcp:127.0.0.1:$fcgi_port \
-        > "$data/fastcgi.log" 2>&1 < /dev/null &)
+    (cd "$here/src" && setsid fastcgi-mono-server4 --applications=/:"$here/src" --socket=tcp:127.0.0.1:$fcgi_port &) \
+        > "$data/fastcgi.log" 2>&1 < /dev/null
 fi
 if ! (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; then
-    sed -e "s|@PORT@|$port|; s|@FCGI_PORT@|$fcgi_port|; s|@DATA@|$data|g" "$here/nginx.conf" > "$data/nginx.conf"
+    sed -e "s|@PORT@|$port|; s|@FCGI_PORT@|$fcgi_port|; s|@DATA@|$data|g; s|@ROOT@|$here/src|" "$here/nginx.conf" > "$data/nginx.conf"
     nginx -c "$data/nginx.conf" -g "user root;"
 fi
 for i in $(seq 1 120); do

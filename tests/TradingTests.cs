@@ -178,6 +178,10 @@ public class TradingTests
         Assert.Contains("drawGraph();", site.Html);
         Assert.Contains("Zoom the graph", site.Html);
         Assert.Equal(0, Count(site.Html, @"<td>\d{4}-\d\d-\d\d</td>"));
+        // Show in Graph mode draws on the page, without a post-back: the candles drawGraph() asks for lie between the dates
+        Assert.Contains("value=\"Show\" onclick=\"return redraw()\"", site.Html);
+        Assert.Contains("!== 'Graph') return true; drawGraph(); return false;", site.Html);
+        Assert.Equal(5, Count(Json(site, "DisplayStockHistory", "shareSymbol:'UOB',gameID:'1',startDate:'2014-11-20',endDate:'2014-12-20'"), "\"Date\""));
 
         site.PostBack("RadioButtonListType", "", "RadioButtonListType", "Compare");
         Assert.EndsWith("Compare Stock.aspx", Uri.UnescapeDataString(site.Url));
@@ -206,7 +210,7 @@ public class TradingTests
         WebSite site = Player(out user);
         Rate(site, "UOB");
         site.Post("txtBuyAvailShareQuantity", "4", "btnBuyAvailable", "Buy");
-        string home = site.Get("Default.aspx");
+        string home = site.Get("");
         Assert.Contains("cf.game = '1'", home);
         Assert.Contains("cf.user = '" + user + "'", home);
         foreach (string method in new[] { "displayStockOnDefault", "DisplayOwnStock", "DisplayCurrentMarketValue" })

@@ -9,7 +9,7 @@
     </asp:DropDownList>
     From <input type="date" id="txtStartDate" name="txtStartDate" onchange="redraw()" />
     to <input type="date" id="txtEndDate" name="txtEndDate" onchange="redraw()" />
-    <input type="submit" value="Show" />
+    <input type="submit" value="Show" onclick="return redraw()" />
     <asp:RadioButtonList ID="RadioButtonListType" runat="server" AutoPostBack="true" RepeatDirection="Horizontal"
         OnSelectedIndexChanged="RadioButtonListType_SelectedIndexChanged">
         <asp:ListItem Selected="True">Text Based</asp:ListItem>
@@ -54,6 +54,7 @@
             cf.call('DisplayStockHistory', { shareSymbol: share, gameID: cf.game, startDate: $('#txtStartDate').val(), endDate: $('#txtEndDate').val() })
                 .then(function (rows) { cf.draw(cf.chart('graph'), 'Candlestick', rows); });
         }
-        function redraw() { if (cf.val('RadioButtonListType') === 'Graph') drawGraph(); }
+        // the graph is redrawn here; a post-back (Text Based) rebinds the grid between the dates
+        function redraw() { if (cf.val('RadioButtonListType') !== 'Graph') return true; drawGraph(); return false; }
     </script>
 </asp:Content>
