@@ -22,6 +22,9 @@ public class AccountTests
         Assert.Equal(before + Convert.ToDouble(TestDatabase.Scalar("SELECT ReferalAmount FROM GlobalSetting")),
             Convert.ToDouble(TestDatabase.Scalar("SELECT AccountAmount FROM [User] WHERE UserName=@u", "@u", referrer)));
         Assert.Equal(1, Convert.ToInt32(TestDatabase.Scalar("SELECT COUNT(*) FROM PasswordHistory WHERE userName=@u", "@u", user)));
+        // the same password of two users is stored as two different hashes
+        Assert.NotEqual(TestDatabase.Scalar("SELECT Hash FROM [User] WHERE UserName=@u", "@u", referrer),
+            TestDatabase.Scalar("SELECT Hash FROM [User] WHERE UserName=@u", "@u", user));
         Assert.Contains("Username Not Available", site.Register(user, Password));
         Assert.Contains("Email already used", site.Register(WebSite.NewUserName(), Password, user + "@example.com"));
     }
@@ -65,6 +68,12 @@ public class AccountTests
 
         Assert.Contains("Account is locked", site.LogIn(user, Password));
         Assert.Contains("Username not found", new WebSite().LogIn(WebSite.NewUserName(), Password));
+
+        // the tries are counted for the account, not for the page: reloading it between them changes nothing
+        string other = WebSite.NewUserName();
+        site.Register(other, Password);
+        for (int i = 0; i <= tries; i++) new WebSite().LogIn(other, "Wrong#123");
+        Assert.Contains("Account is locked", new WebSite().LogIn(other, Password));
     }
 
     [Fact]

@@ -41,6 +41,12 @@ public class MailTests
         Assert.Contains("Username: " + user + "<br>", mail);
         string newPassword = Regex.Match(mail, "Password: (.*?)<br>").Groups[1].Value;
         Assert.Equal(Convert.ToInt32(TestDatabase.Scalar("SELECT PasswordLength FROM GlobalSetting")), newPassword.Length);
+        Assert.Equal(0, Convert.ToInt32(TestDatabase.Scalar("SELECT COUNT(*) FROM [User] WHERE Hash2=@p OR Hash=@p", "@p", newPassword))
+            + Convert.ToInt32(TestDatabase.Scalar("SELECT COUNT(*) FROM PasswordHistory WHERE hash2=@p OR hash=@p", "@p", newPassword)));
+
+        // nothing changes until the link in the mail is opened
+        Assert.Equal(1, Convert.ToInt32(TestDatabase.Scalar("SELECT IsAccountLocked FROM [User] WHERE UserName=@u", "@u", user)));
+        Assert.Contains("Your new password is now in use", site.Get(Regex.Match(mail, "href='([^']*)'").Groups[1].Value));
         Assert.Equal(0, Convert.ToInt32(TestDatabase.Scalar("SELECT IsAccountLocked FROM [User] WHERE UserName=@u", "@u", user)));
 
         WebSite again = new WebSite();
@@ -66,7 +72,7 @@ public class MailTests
         string description = "The chart of " + user + " does not load", email = user + "@example.com";
         site.Get("Contact Us.aspx");
         site.Post("DropDownListCategory", "Technical Problem", "txtDescription", description, "txtEmail", email, "ButtonSubmit", "Submit");
-        Assert.Contains("Thank you for your feedback", site.Html);
+        Assert.Single(Regex.Matches(site.Html, "alert\\('Thank you for your feedback'\\)"));
 
         Assert.Equal("Technical Problem", TestDatabase.Scalar("SELECT Type FROM Feedback WHERE Username=@u AND Description=@d AND Email=@e",
             "@u", user, "@d", description, "@e", email));

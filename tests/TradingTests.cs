@@ -110,7 +110,9 @@ public class TradingTests
         double cash = Number("SELECT AccountAmount FROM [User] WHERE UserName = @u", user);
         Assert.Equal(start + Number("SELECT SUM(CASE TransactionType WHEN 'BUY' THEN -1 ELSE 1 END * ShareValue * ShareQuantity) FROM [Transaction] WHERE UserName = @u", user), cash, 6);
         Assert.Equal(cash, double.Parse(Label(site, "lblCashOnHand"), Inv), 6);
-        Assert.Equal(cash + double.Parse(Label(site, "lblFloatingPL"), Inv), double.Parse(Label(site, "lblTotalNetworth"), Inv), 6);
+        // net worth is the cash and the shares at the rate; the floating profit is that rate less the price paid
+        double cost = Number("SELECT SUM(ShareValue * ShareQuantity) FROM UserCurrentStock WHERE UserName = @u", user);
+        Assert.Equal(cash + cost + double.Parse(Label(site, "lblFloatingPL"), Inv), double.Parse(Label(site, "lblTotalNetworth"), Inv), 6);
         Assert.Contains("drawGraph();", site.Html);
 
         site.PostBack("GridView_EditTPSL", "Edit$0");
@@ -118,6 +120,10 @@ public class TradingTests
         site.PostBack(update, "", "txtTP", "99.5", "txtSL", "1.25");
         Assert.Equal(99.5, Number("SELECT ShareTP FROM UserCurrentStock WHERE UserName = @u", user));
         Assert.Equal(1.25, Number("SELECT ShareSL FROM UserCurrentStock WHERE UserName = @u", user));
+
+        // when the session has expired and the login has not, the page asks for the login again
+        site.ForgetSession();
+        Assert.Contains("Login1", site.Get("BuySell.aspx"));
     }
 
     [Fact]

@@ -44,6 +44,12 @@ public class WebSite
         return Post("Login1$UserName", user, "Login1$Password", password, "Login1$LoginButton", "Log In");
     }
 
+    // Drops the session cookie, as when the session expires; the login cookie stays.
+    public void ForgetSession()
+    {
+        foreach (Cookie cookie in cookies.GetCookies(new Uri(Root))) if (cookie.Name == "ASP.NET_SessionId") cookie.Expired = true;
+    }
+
     public string Get(string page)
     {
         return Send(page, null, null);

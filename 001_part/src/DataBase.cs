@@ -42,7 +42,6 @@ public class DataBase
             myDataSet = new DataSet();
             OpenConnection();
             mySqlDataAdapter.Fill(myDataSet, "sharegraph");
-            CloseConnection();
         }
         catch (SqlException se)
         {
@@ -51,6 +50,10 @@ public class DataBase
         catch (Exception e)
         {
             throw e;
+        }
+        finally
+        {
+            CloseConnection();
         }
 
         return myDataSet;
@@ -74,8 +77,6 @@ public class DataBase
 
             myDataReader.Dispose();
             myDataReader.Close();
-
-            CloseConnection();
           
         }
         catch (SqlException se)
@@ -85,6 +86,10 @@ public class DataBase
         catch (Exception e)
         {
             throw e;
+        }
+        finally
+        {
+            CloseConnection();
         }
         return elapsedSpeed;
     }
@@ -101,7 +106,6 @@ public class DataBase
 
         OpenConnection();
         mySqlCommand.ExecuteNonQuery();
-        CloseConnection();
         }
         catch (SqlException se)
         {
@@ -110,6 +114,10 @@ public class DataBase
         catch (Exception e)
         {
             throw e;
+        }
+        finally
+        {
+            CloseConnection();
         }
     }
 
@@ -127,7 +135,6 @@ public class DataBase
             playerGamesSet = new DataSet();
             OpenConnection();
             mySqlDataAdapter.Fill(playerGamesSet, "gamestatus");
-            CloseConnection();
         }
         catch (SqlException se)
         {
@@ -136,6 +143,10 @@ public class DataBase
         catch (Exception e)
         {
             throw e;
+        }
+        finally
+        {
+            CloseConnection();
         }
         return playerGamesSet;
     }
@@ -159,7 +170,6 @@ public class DataBase
             OpenConnection();
             //Fills a DataTable with values from the data source.
             mySqlDataAdapter.Fill(resultSet, "games");
-            CloseConnection();
             
         }
         catch (SqlException se)
@@ -169,6 +179,10 @@ public class DataBase
         catch (Exception e)
         {
             throw e;
+        }
+        finally
+        {
+            CloseConnection();
         }
         return resultSet;
     }
@@ -184,7 +198,6 @@ public class DataBase
             mySqlCommand.CommandType = CommandType.StoredProcedure;
             OpenConnection();
             mySqlCommand.ExecuteNonQuery();  
-            CloseConnection();
         }
         catch (SqlException se)
         {
@@ -193,6 +206,10 @@ public class DataBase
         catch (Exception e)
         {
             throw e;
+        }
+        finally
+        {
+            CloseConnection();
         }
     }
 

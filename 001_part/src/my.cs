@@ -10,6 +10,7 @@ namespace StockMarketMainEngine
         static DataBase db;
         public static int elapsedTime;
         private static DataTable table;
+        private static readonly object ticking = new object();
         static void Main(string[] args)
         {
             db = new DataBase();
@@ -22,6 +23,10 @@ namespace StockMarketMainEngine
        
         public static void TimerTick(object state)
         {
+            // a tick that comes while the last one still runs is skipped: they share the connection and fields
+            if (!Monitor.TryEnter(ticking)) return;
+            try
+            {
             DateTime now = System.DateTime.Now;
             int callBackTime = now.Second;
             int isfirst = 1;
@@ -65,7 +70,11 @@ namespace StockMarketMainEngine
                           Console.WriteLine("Game Speed (seconds) : " + statusRow["GameElapsedSpeed"]);
                       }
                   }  
-
+            }
+            finally
+            {
+                Monitor.Exit(ticking);
+            }
         }
 
         public static void update(int gameId)        

@@ -101,8 +101,8 @@ public partial class Contact_Us : System.Web.UI.Page
     // This function used to send an email to the admin.
     protected void sendmail()
     {
-        SmtpClient objSmptClient = new SmtpClient();
-        MailMessage objMail = new MailMessage();
+        using SmtpClient objSmptClient = new SmtpClient();
+        using MailMessage objMail = new MailMessage();
         MailAddress from = new MailAddress("admin@contact.example");
 
         objSmptClient.Host = "smtp.live.com";
@@ -123,13 +123,10 @@ public partial class Contact_Us : System.Web.UI.Page
 
         objSmptClient.DeliveryMethod = SmtpDeliveryMethod.Network;
 
-        objSmptClient.Credentials = new System.Net.NetworkCredential("admin@contact.example", "YOUR_SMTP_PASSWORD");
+        objSmptClient.Credentials = new System.Net.NetworkCredential("admin@contact.example", ConfigurationManager.AppSettings["ContactMailPassword"]);
 
 
         objSmptClient.Send(objMail);
-
-        Response.Write("<script language='javascript'>alert('Thank you for your feedback');" +
-                "window.location.href='Contact Us.aspx'</script>");
 
     }
 }

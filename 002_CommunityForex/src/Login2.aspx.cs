@@ -23,11 +23,6 @@ public partial class Login2 : System.Web.UI.Page
 
         PasswordRecoverHyperLink1.Visible = false;  // Disable the password reset when the user log in again after locked out
 
-        if (!IsPostBack)
-        {
-            ViewState["LoginErrors"] = 0;
-        }
-
     }
     protected void Login1_Authenticate(object sender, AuthenticateEventArgs e)
     {
@@ -49,7 +44,7 @@ public partial class Login2 : System.Web.UI.Page
 
         //Get User's game settings
         string connectionString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
-        SqlConnection myConn = new SqlConnection(connectionString);
+        using SqlConnection myConn = new SqlConnection(connectionString);
         string strCheckSelect = "SELECT GameID FROM GameUsers WHERE UserName=@UserName";
         SqlCommand myCmd = new SqlCommand(strCheckSelect, myConn);
 
@@ -81,25 +76,22 @@ public partial class Login2 : System.Web.UI.Page
     protected void Login1_LoginError(object sender, EventArgs e)
     {
 
-
-        //Track the number of times that has the user tried to login
-        if (ViewState["LoginErrors"] == null)
-        {
-            ViewState["LoginErrors"] = 0;
-        }
-
-        int numberOfErrors = (Int32)ViewState["LoginErrors"] + 1;
-        ViewState["LoginErrors"] = numberOfErrors;
-
         //Check the MaxPasswordTry from Database
         string connectionString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
-        SqlConnection myConn = new SqlConnection(connectionString);
+        using SqlConnection myConn = new SqlConnection(connectionString);
         string strCheckSelect = "Select MaxPasswordTry from GlobalSetting";
         SqlCommand myCmd = new SqlCommand(strCheckSelect, myConn);
 
         myConn.Open();
         string GlobalSettingSelect = myCmd.ExecuteScalar().ToString();
         int number = Convert.ToInt32(GlobalSettingSelect);
+
+        //Track the number of times that has the user tried to login, in the user's row
+        SqlCommand myCmdErrors = new SqlCommand("Update [User] set LoginErrors=LoginErrors+1 where UserName=@UserName", myConn);
+        myCmdErrors.Parameters.AddWithValue("@UserName", Login1.UserName);
+        myCmdErrors.ExecuteNonQuery();
+        myCmdErrors.CommandText = "Select LoginErrors from [User] where UserName=@UserName";
+        int numberOfErrors = Convert.ToInt32(myCmdErrors.ExecuteScalar());
 
 
 
@@ -197,16 +189,16 @@ public partial class Login2 : System.Web.UI.Page
                 if (!mydr.HasRows)
                 {
                     mydr.Close();
-                    //SThis is how to read your password from database and decrypt the password
-                    String PasswordFromDatabase = SSTCryptographer.Decrypt((mycmdPass.ExecuteScalar().ToString()), "SampleKey");
+                    //SThis is how to read your password's hash from database
+                    String PasswordFromDatabase = mycmdPass.ExecuteScalar().ToString();
 
                     //This is how to check the password
-                    if (PasswordFromDatabase == Password)
+                    if (PasswordFromDatabase == SSTCryptographer.Hash(Password, username))
                     {
                         Boolean ExpireValue = PasswordExpiry.Expireday(username);
                         if (ExpireValue == true)
                         {
-                            string strCheckSelect2 = "Update [User] set LastLoginDate=@updatelogintime where UserName=@UserName";
+                            string strCheckSelect2 = "Update [User] set LastLoginDate=@updatelogintime, LoginErrors=0 where UserName=@UserName";
                             SqlCommand cmd = new SqlCommand(strCheckSelect2, myConn);
                             SqlParameter SqlParameterUsername2 = new SqlParameter("@updatelogintime", SqlDbType.DateTime);
                             SqlParameterUsername2.Value = DateTime.Now;
@@ -241,7 +233,7 @@ public partial class Login2 : System.Web.UI.Page
                         }
                         else if (ExpireValue == false)
                         {
-                            string strCheckSelect2 = "Update [User] set LastLoginDate=@updatelogintime where UserName=@UserName";
+                            string strCheckSelect2 = "Update [User] set LastLoginDate=@updatelogintime, LoginErrors=0 where UserName=@UserName";
                             SqlCommand cmd = new SqlCommand(strCheckSelect2, myConn);
                             SqlParameter SqlParameterUsername2 = new SqlParameter("@updatelogintime", SqlDbType.DateTime);
                             SqlParameterUsername2.Value = DateTime.Now;

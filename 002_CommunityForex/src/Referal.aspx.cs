@@ -103,6 +103,10 @@ public partial class Referal : System.Web.UI.Page
         {
             throw ex;
         }
+        finally
+        {
+            CloseConnection();
+        }
         // Reset page 
         result.Text = "";
         //REFERRALS
@@ -114,14 +118,14 @@ public partial class Referal : System.Web.UI.Page
         string[] strArr = emailAddresses.Split(',');
 
         // Create a new instance of a SmtpClient.
-        SmtpClient SmtpServer = new SmtpClient();
+        using SmtpClient SmtpServer = new SmtpClient();
 
         // This should be the smtpserver for your email address.
         SmtpServer.Host = "smtp.live.com";
         SmtpServer.Port = 587;
         SmtpServer.EnableSsl = true;
 
-        SmtpServer.Credentials = new System.Net.NetworkCredential("admin@contact.example", "YOUR_SMTP_PASSWORD");
+        SmtpServer.Credentials = new System.Net.NetworkCredential("admin@contact.example", ConfigurationManager.AppSettings["ContactMailPassword"]);
 
         // Simple count to track the array count.
         int count = 0;

@@ -1,6 +1,6 @@
 // Stand-in for SQL Server used by Community Forex: a small TDS 7.4 server that hands every request to MariaDB.
 // Written from the MS-TDS specification: PRELOGIN (no encryption), LOGIN7, SQL batches, RPC (sp_executesql and
-// stored procedures), ATTENTION. Results are buffered and sent as COLMETADATA/ROW/DONE tokens.
+// stored procedures), ATTENTION, transaction manager requests (begin, commit, rollback). Results are buffered and sent as COLMETADATA/ROW/DONE tokens.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -87,7 +87,7 @@ class Session
                     case 0x01: Batch(data); break;
                     case 0x03: Rpc(data); break;
                     case 0x06: { var w = new Wr(); Done(w, 0xFD, DoneAttn, 0, 0); Send(w); break; }
-                    case 0x0E: { var w = new Wr(); Done(w, 0xFD, 0, 0, 0); Send(w); break; }
+                    case 0x0E: Transaction(data); break;
                     default: { var w = new Wr(); Error(w, 50000, 16, $"TDS stand-in: unsupported message type 0x{type:X2}"); Done(w, 0xFD, DoneError, 0, 0); Send(w); break; }
                 }
             }
@@ -233,6 +233,25 @@ class Session
             var buf = w.M.GetBuffer(); buf[lastDoneStatusPos] &= unchecked((byte)~DoneMore);
         }
         else if (lastDoneStatusPos < 0) Done(w, 0xFD, 0, 0, 0);
+        Send(w);
+    }
+
+    /// BeginTransaction, Commit and Rollback of SqlTransaction: run on the MariaDB connection, answered with ENVCHANGE.
+    void Transaction(byte[] d)
+    {
+        var r = new Rd(d); r.SkipAllHeaders();
+        int request = r.U16();
+        var w = new Wr();
+        byte[] id = BitConverter.GetBytes((long)spid), none = Array.Empty<byte>();
+        string sql = request switch { 5 => "START TRANSACTION", 7 => "COMMIT", 8 => "ROLLBACK", _ => null };
+        try
+        {
+            if (sql != null) { using var c = new MySqlCommand(sql, Open()); c.ExecuteNonQuery(); }
+            if (request == 5) Env(w, 8, id, 8, none, 0);
+            else if (sql != null) Env(w, request == 7 ? 9 : 10, none, 0, id, 8);
+            Done(w, 0xFD, 0, 0, 0);
+        }
+        catch (Exception e) { w.Reset(); Error(w, 50000, 16, e.Message); Done(w, 0xFD, DoneError, 0, 0); }
         Send(w);
     }
 

@@ -120,11 +120,13 @@ static class Rewriter
     static readonly Regex Top = new(@"\bSELECT(\s+DISTINCT)?\s+TOP\s*(?:\(\s*(@?\w+)\s*\)|(\d+)\b)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    /// The only rewrites: CONVERT(VARCHAR, x, style) -> x; SELECT TOP (n) ... -> SELECT ... LIMIT n at the end of
-    /// that (sub-)select; '+' next to a string literal -> '||' (MSSQL mode has PIPES_AS_CONCAT).
+    /// The only rewrites: CONVERT(VARCHAR, x, style) -> x; SCOPE_IDENTITY() -> LAST_INSERT_ID() (both the connection's
+    /// last identity); SELECT TOP (n) ... -> SELECT ... LIMIT n at the end of that (sub-)select; '+' next to a string
+    /// literal -> '||' (MSSQL mode has PIPES_AS_CONCAT).
     public static string Rewrite(string sql)
     {
         sql = Convert.Replace(sql, "$1");
+        sql = Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)", "LAST_INSERT_ID()", RegexOptions.IgnoreCase);
         for (Match m; (m = Top.Match(sql)).Success;)
         {
             int end = Skip(sql, m.Index + m.Length, ')');

@@ -15,6 +15,7 @@ CREATE TABLE `User` (
   AccountAmount   DOUBLE       NOT NULL DEFAULT 0,
   LastLoginDate   DATETIME     NULL DEFAULT CURRENT_TIMESTAMP,
   IsAccountLocked TINYINT(1)   NOT NULL DEFAULT 0,
+  LoginErrors     INT          NOT NULL DEFAULT 0,
   ReferalCode     VARCHAR(10)  NULL,
   UNIQUE KEY UQ_User_ReferalCode (ReferalCode),
   KEY IX_User_Email (EmailAddress)

@@ -137,7 +137,7 @@ public class GameMode : System.Web.UI.Page
                 else
                 {
                     gameUser = Gamealloweduser - 1;
-                    String setString1 = "Update [Game] set Gamealloweduser =" + gameUser + " where GameID=@gameid";
+                    String setString1 = "Update [Game] set Gamealloweduser = Gamealloweduser - 1 where GameID=@gameid";
                     SqlCommand queryCommand = new SqlCommand(queryString, myConnection);
                     queryCommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name;
                     queryCommand.Parameters.Add("@gameid", SqlDbType.VarChar).Value = Gamelist.SelectedItem.Value;
@@ -159,7 +159,7 @@ public class GameMode : System.Web.UI.Page
             else if (Button1.Text.Equals("Leave"))
             {
                 gameUser = Gamealloweduser + 1 ;
-                String setString2 = "Update [Game] set Gamealloweduser =" + gameUser + " where GameID=@gameid";
+                String setString2 = "Update [Game] set Gamealloweduser = Gamealloweduser + 1 where GameID=@gameid";
                 SqlCommand delCommand = new SqlCommand(delqueryString, myConnection);
                 delCommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name;
                 delCommand.Parameters.Add("@gameid", SqlDbType.VarChar).Value = Gamelist.SelectedItem.Value;

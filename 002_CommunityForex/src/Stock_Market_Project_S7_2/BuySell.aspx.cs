@@ -24,6 +24,8 @@ public partial class BuySell : System.Web.UI.Page
         }
         else
         {
+            if (Session["GameID"] == null)      // the session has expired: log in again
+                Response.Redirect("~/login.aspx");
             if ((string)Session["GameID"] == "-1")
                 Response.Redirect("~/GameMode.aspx");
 
@@ -36,17 +38,18 @@ public partial class BuySell : System.Web.UI.Page
             current_username = (string)Session["UserName"];
             double AccountAmount = 0.0;
             double totalSharesVal = 0.0;
+            double floatingPL = 0.0;
             GridView_UserExistingStock.RowCommand += new GridViewCommandEventHandler(GridView_UserExistingStock_RowCommand);
             GridView_SellStock.RowCommand += new GridViewCommandEventHandler(GridView_SellStock_RowCommand);
             GridView_EditTPSL.RowUpdated += new GridViewUpdatedEventHandler(GridView_EditTPSL_RowUpdated);
 
             // Get AccountAmount
-            SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
+            using SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
             SqlCommand cmd = new SqlCommand("SELECT AccountAmount FROM [User] WHERE UserName = @current_user", conn);
             cmd.Parameters.Add("@current_user", SqlDbType.VarChar).Value = current_username;
 
             // Get current total value of held shares
-            SqlCommand cmd2 = new SqlCommand("SELECT UserCurrentStock.ShareQuantity, ShareSimulation.CloseValue FROM Game INNER JOIN ShareSimulation ON Game.GameID = ShareSimulation.GameID AND Game.GameElapsedDate = ShareSimulation.HistoryDate INNER JOIN UserCurrentStock ON ShareSimulation.GameID = UserCurrentStock.GameID AND ShareSimulation.ShareSymbol = UserCurrentStock.ShareName WHERE (UserCurrentStock.UserName = @current_user) AND (ShareSimulation.GameID = @gameid)", conn);
+            SqlCommand cmd2 = new SqlCommand("SELECT UserCurrentStock.ShareQuantity, UserCurrentStock.ShareValue, ShareSimulation.CloseValue FROM Game INNER JOIN ShareSimulation ON Game.GameID = ShareSimulation.GameID AND Game.GameElapsedDate = ShareSimulation.HistoryDate INNER JOIN UserCurrentStock ON ShareSimulation.GameID = UserCurrentStock.GameID AND ShareSimulation.ShareSymbol = UserCurrentStock.ShareName WHERE (UserCurrentStock.UserName = @current_user) AND (ShareSimulation.GameID = @gameid)", conn);
             cmd2.Parameters.Add("@gameid", SqlDbType.Int).Value = current_gameid;
             cmd2.Parameters.Add("@current_user", SqlDbType.VarChar).Value = current_username;
             conn.Open();
@@ -63,12 +66,13 @@ public partial class BuySell : System.Web.UI.Page
             while (reader2.Read())
             {
                 totalSharesVal += int.Parse(reader2["ShareQuantity"].ToString()) * double.Parse(reader2["CloseValue"].ToString());
+                floatingPL += int.Parse(reader2["ShareQuantity"].ToString()) * (double.Parse(reader2["CloseValue"].ToString()) - double.Parse(reader2["ShareValue"].ToString()));
             }
             conn.Close();
 
             lblCashOnHand.Text = Convert.ToString(AccountAmount);
             lblTotalNetworth.Text = Convert.ToString(AccountAmount + totalSharesVal);
-            lblFloatingPL.Text = Convert.ToString(totalSharesVal);
+            lblFloatingPL.Text = Convert.ToString(floatingPL);
         }
 
         bindgrid_Transaction();
@@ -140,7 +144,7 @@ public partial class BuySell : System.Web.UI.Page
             {
                 if (current_shareQuantity != 0)
                 {
-                    SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
+                    using SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
 
                     SqlCommand cmd = new SqlCommand("INSERT INTO [Transaction](UserName, GameID, ShareName, TransactionDate, ShareValue, ShareQuantity, TransactionType, ShareTP, ShareSL)values(@current_user, @gameid, @share_name, (SELECT CONVERT(VARCHAR, GameElapsedDate, 101) AS GameElapsedDate FRom Game WHERE GameID=@gameid), @share_value, @share_qty, @transaction_type, @share_tp, @share_sl)", conn);
                     cmd.Parameters.Add("@current_user", SqlDbType.VarChar).Value = current_username;
@@ -151,7 +155,7 @@ public partial class BuySell : System.Web.UI.Page
                     cmd.Parameters.Add("@transaction_type", SqlDbType.VarChar).Value = current_transactionType;
                     cmd.Parameters.Add("@share_tp", SqlDbType.Float).Value = convert_TP2double;
                     cmd.Parameters.Add("@share_sl", SqlDbType.Float).Value = convert_SL2double;
-                    SqlCommand cmd1 = new SqlCommand("SELECT MAX(TransactionID) AS CurrID FROM [Transaction]", conn);
+                    SqlCommand cmd1 = new SqlCommand("SELECT SCOPE_IDENTITY() AS CurrID", conn);
 
                     SqlCommand cmd2 = new SqlCommand("SELECT AccountAmount FROM [User] WHERE UserName = @current_user", conn);
                     SqlCommand cmd3 = new SqlCommand("UPDATE [User] SET AccountAmount = @afterBought_amt WHERE UserName = @current_user", conn);
@@ -168,9 +172,11 @@ public partial class BuySell : System.Web.UI.Page
                     }
                     conn.Close();
 
-                    if (current_amount > (current_shareQuantity * shareRates))
+                    if (current_amount >= (current_shareQuantity * shareRates))
                     {
                         conn.Open();
+                        SqlTransaction trans = conn.BeginTransaction();     // all of the purchase, or none of it
+                        cmd.Transaction = cmd1.Transaction = cmd3.Transaction = trans;
                         cmd.ExecuteNonQuery();
 
                         //step 2: save purchased stock into UserCurrentStock table
@@ -189,7 +195,9 @@ public partial class BuySell : System.Web.UI.Page
                         cmd4.Parameters.Add("@share_qty", SqlDbType.BigInt).Value = (long)current_shareQuantity;
                         cmd4.Parameters.Add("@share_tp", SqlDbType.Float).Value = convert_TP2double;
                         cmd4.Parameters.Add("@share_sl", SqlDbType.Float).Value = convert_SL2double;
+                        cmd4.Transaction = trans;
                         cmd4.ExecuteNonQuery();
+                        trans.Commit();
                         bindgrid_Transaction();
                         conn.Close();
                         isLoadable = true;
@@ -245,7 +253,7 @@ public partial class BuySell : System.Web.UI.Page
                 if (current_shareQuantity != 0)
                 {
                     string current_shareName = GridView_UserExistingStock.Rows[row_index].Cells[1].Text;
-                    SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
+                    using SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
 
                     SqlCommand cmd = new SqlCommand("INSERT INTO [Transaction](UserName, GameID, ShareName, TransactionDate, ShareValue, ShareQuantity, TransactionType, ShareTP, ShareSL)values(@current_user, @gameid, @share_name, (SELECT CONVERT(VARCHAR, GameElapsedDate, 101) AS GameElapsedDate FRom Game WHERE GameID=@gameid), @share_value, @share_qty, @transaction_type, @share_tp, @share_sl)", conn);
                     cmd.Parameters.Add("@current_user", SqlDbType.VarChar).Value = current_username;
@@ -256,7 +264,7 @@ public partial class BuySell : System.Web.UI.Page
                     cmd.Parameters.Add("@transaction_type", SqlDbType.VarChar).Value = current_transactionType;
                     cmd.Parameters.Add("@share_tp", SqlDbType.Float).Value = convert_TP2double;
                     cmd.Parameters.Add("@share_sl", SqlDbType.Float).Value = convert_SL2double;
-                    SqlCommand cmd1 = new SqlCommand("SELECT MAX(TransactionID) AS CurrID FROM [Transaction]", conn);
+                    SqlCommand cmd1 = new SqlCommand("SELECT SCOPE_IDENTITY() AS CurrID", conn);
 
                     SqlCommand cmd2 = new SqlCommand("SELECT AccountAmount FROM [User] WHERE UserName = @current_user", conn);
                     cmd2.Parameters.Add("@current_user", SqlDbType.VarChar).Value = current_username;
@@ -273,9 +281,11 @@ public partial class BuySell : System.Web.UI.Page
                     }
                     conn.Close();
 
-                    if (current_amount > (current_shareQuantity * current_sharePrice))
+                    if (current_amount >= (current_shareQuantity * current_sharePrice))
                     {
                         conn.Open();
+                        SqlTransaction trans = conn.BeginTransaction();     // all of the purchase, or none of it
+                        cmd.Transaction = cmd1.Transaction = cmd3.Transaction = trans;
                         cmd.ExecuteNonQuery();
 
                         cmd3.Parameters.Add("@afterBought_amt", SqlDbType.Float).Value = (current_amount - (current_shareQuantity * current_sharePrice));
@@ -294,7 +304,9 @@ public partial class BuySell : System.Web.UI.Page
                         cmd4.Parameters.Add("@share_qty", SqlDbType.BigInt).Value = (long)current_shareQuantity;
                         cmd4.Parameters.Add("@share_tp", SqlDbType.Float).Value = convert_TP2double;
                         cmd4.Parameters.Add("@share_sl", SqlDbType.Float).Value = convert_SL2double;
+                        cmd4.Transaction = trans;
                         cmd4.ExecuteNonQuery();
+                        trans.Commit();
                         bindgrid_Transaction();
                         conn.Close();
                         isLoadable = true;
@@ -348,7 +360,7 @@ public partial class BuySell : System.Web.UI.Page
                     {
                         Current_Rates = getRates(current_gameid, SE_stockSymbol);
 
-                        SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
+                        using SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings[current_connectionString].ConnectionString);
                         SqlCommand cmd = new SqlCommand("INSERT INTO [Transaction](UserName, GameID, ShareName, TransactionDate, ShareValue, ShareQuantity, TransactionType, RelatedTransactionID)values(@current_user, @gameid, @share_name, (SELECT CONVERT(VARCHAR, GameElapsedDate, 101) AS GameElapsedDate FRom Game WHERE GameID=@gameid), @share_value, @share_qty, 'SELL', @related_transactionID)", conn);
                         SqlCommand cmd2 = new SqlCommand("UPDATE [UserCurrentStock] SET ShareQuantity = @current_qty WHERE TransactionID = @SE_transactionID", conn);
                         SqlCommand cmd3 = new SqlCommand("SELECT AccountAmount FROM [User] WHERE UserName = @current_user", conn);
@@ -368,6 +380,8 @@ public partial class BuySell : System.Web.UI.Page
                         cmd5.Parameters.Add("@transactionID", SqlDbType.Int).Value = SE_transactionID;
 
                         conn.Open();
+                        SqlTransaction trans = conn.BeginTransaction();     // all of the sale, or none of it
+                        cmd.Transaction = cmd2.Transaction = cmd3.Transaction = cmd4.Transaction = cmd5.Transaction = trans;
                         cmd.ExecuteNonQuery();
                         cmd2.ExecuteNonQuery();
 
@@ -380,6 +394,7 @@ public partial class BuySell : System.Web.UI.Page
                         {
                             cmd5.ExecuteNonQuery();
                         }
+                        trans.Commit();
                         bindgrid_Transaction();
                         conn.Close();
                         Response.Redirect(Request.RawUrl);

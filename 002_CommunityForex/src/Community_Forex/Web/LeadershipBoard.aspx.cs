@@ -32,7 +32,7 @@ public partial class LeadershipBoard : System.Web.UI.Page
     {
         String strConnString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
         SqlCommand DatabaseCommand = new SqlCommand();
-        SqlConnection DatabaseConnection = new SqlConnection(strConnString);
+        using SqlConnection DatabaseConnection = new SqlConnection(strConnString);
         SqlDataAdapter DatabaseAdapter = new SqlDataAdapter();
         DataSet DatabaseDataset = new DataSet();
 

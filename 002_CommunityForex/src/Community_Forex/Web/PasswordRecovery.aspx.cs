@@ -19,12 +19,26 @@ public partial class PasswordRecovery : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         lblMessage.Visible = false;
+
+        // The link in the mail: the new password takes the place of the old one and the account is unlocked
+        if (Request.QueryString["Code"] != null)
+        {
+            String strConnString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
+            using SqlConnection DatabaseConnection = new SqlConnection(strConnString);
+            String strSQL = "Update [User] set IsAccountLocked=0, LoginErrors=0, hash=hash2 where UserName=@UserName and hash2=@hash2 and hash<>hash2";
+            SqlCommand DatabaseCommand = new SqlCommand(strSQL, DatabaseConnection);
+            DatabaseCommand.Parameters.AddWithValue("@UserName", Request.QueryString["UserName"] ?? "");
+            DatabaseCommand.Parameters.AddWithValue("@hash2", SSTCryptographer.Hash(Request.QueryString["Code"], Request.QueryString["UserName"] ?? ""));
+            DatabaseConnection.Open();
+            lblMessage.Visible = true;
+            lblMessage.Text = DatabaseCommand.ExecuteNonQuery() > 0 ? "Your new password is now in use" : "This link is no longer valid";
+        }
     }
 
     protected void Button1_Click(object sender, EventArgs e)
     {
         String strConnString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
-        SqlConnection DatabaseConnection = new SqlConnection(strConnString);
+        using SqlConnection DatabaseConnection = new SqlConnection(strConnString);
 
         String passpolicy = "Select PasswordLength from GlobalSetting";
 
@@ -54,24 +68,26 @@ public partial class PasswordRecovery : System.Web.UI.Page
         {
             if (ds.Tables[0].Rows.Count > 0)
             {
-                MailMessage msg = new MailMessage();
+                using MailMessage msg = new MailMessage();
                 msg.To.Add(txtEmail.Text.ToString());
                 msg.From = new MailAddress("noreply@mailhost.example");
                 msg.Subject = "Forgot User ID/Password Information";
 
+                String link = new Uri(Request.Url, "PasswordRecovery.aspx?UserName=" + HttpUtility.UrlEncode(ds.Tables[0].Rows[0]["UserName"].ToString())
+                    + "&Code=" + HttpUtility.UrlEncode(RandomPassword)).AbsoluteUri;
                 msg.Body = "Username: "
                   + ds.Tables[0].Rows[0]["UserName"]
                   + "<br><br>Password: "
                   + RandomPassword
-                  + "<br><br>";
+                  + "<br><br>Open <a href='" + link + "'>" + link + "</a> to use it.<br><br>";
 
                 msg.IsBodyHtml = true;
 
-                SmtpClient client = new SmtpClient();
+                using SmtpClient client = new SmtpClient();
                 client.Host = "smtp.live.com";
                 client.Port = 587;
                 client.EnableSsl = true;
-                client.Credentials = new NetworkCredential("noreply@mailhost.example", "<smtp-password>");
+                client.Credentials = new NetworkCredential("noreply@mailhost.example", ConfigurationManager.AppSettings["NoReplyMailPassword"]);
 
                 client.Send(msg);
 
@@ -87,18 +103,18 @@ public partial class PasswordRecovery : System.Web.UI.Page
                 datechange.Value = DateTime.Now;
                 hCommand.Parameters.Add(datechange);
 
+                String encryptedPassword = SSTCryptographer.Hash(RandomPassword, ds.Tables[0].Rows[0]["Username"].ToString());
+
                 SqlParameter pass = new SqlParameter("@hash2", System.Data.SqlDbType.VarChar);
-                pass.Value = RandomPassword;
+                pass.Value = encryptedPassword;
                 hCommand.Parameters.Add(pass);
 
-                String encryptedPassword = SSTCryptographer.Encrypt(RandomPassword, "SampleKey");
-
-                String strSQL2 = "Update [User] set IsAccountLocked='" + false + "', hash=@hash, hash2=@hash2"
+                // the new password waits in hash2 until the link in the mail is opened
+                String strSQL2 = "Update [User] set hash2=@hash2"
                     + " where UserName=@UserName";
 
                 SqlCommand DatabaseCommand2 = new SqlCommand(strSQL2, DatabaseConnection);
-                DatabaseCommand2.Parameters.AddWithValue("@hash", encryptedPassword);
-                DatabaseCommand2.Parameters.AddWithValue("@hash2", RandomPassword);
+                DatabaseCommand2.Parameters.AddWithValue("@hash2", encryptedPassword);
                 DatabaseCommand2.Parameters.AddWithValue("@UserName", ds.Tables[0].Rows[0]["Username"].ToString());
 
                 SqlParameter encPass = new SqlParameter("@hash", System.Data.SqlDbType.VarChar);

@@ -105,13 +105,13 @@ public partial class Registration2 : System.Web.UI.Page
 
                         //Password
                         SqlParameter pwdParam = new SqlParameter("@hash", System.Data.SqlDbType.VarChar);
-                        passwordtxt.Text = SSTCryptographer.Encrypt(passwordtxt.Text.Trim(), "SampleKey");
+                        passwordtxt.Text = SSTCryptographer.Hash(passwordtxt.Text.Trim(), Usernametxt.Text);
                         pwdParam.Value = passwordtxt.Text.Trim().ToString();
                         cmdUser.Parameters.Add(pwdParam);
 
                         //Confirm Password
                         SqlParameter pwdconfirmParam = new SqlParameter("@hash2", System.Data.SqlDbType.VarChar);
-                        confirmpwdtxt.Text = SSTCryptographer.Encrypt(confirmpwdtxt.Text.Trim(), "SampleKey");
+                        confirmpwdtxt.Text = SSTCryptographer.Hash(confirmpwdtxt.Text.Trim(), Usernametxt.Text);
                         pwdconfirmParam.Value = confirmpwdtxt.Text.Trim().ToString();
                         cmdUser.Parameters.Add(pwdconfirmParam);
 

@@ -22,7 +22,7 @@ public partial class UserProfile : System.Web.UI.Page
             if (!Page.IsPostBack)
             {
                 String strConnString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
-                SqlConnection DatabaseConnection = new SqlConnection(strConnString);
+                using SqlConnection DatabaseConnection = new SqlConnection(strConnString);
 
                 String strSQL1 = "SELECT UserName, FirstName, LastName, Contact,LastLoginDate, EmailAddress, Nationality, Occupation, Company, AccountAmount, ReferalCode FROM [User] where UserName = @UserName";
                 SqlCommand DatabaseCommand = new SqlCommand(strSQL1, DatabaseConnection);

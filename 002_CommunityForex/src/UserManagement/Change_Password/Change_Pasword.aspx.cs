@@ -54,7 +54,7 @@ public class Change_Pasword2 : System.Web.UI.Page
         try
         {
             myConnection.Open();
-            string encryptmycurrentpassword = SSTCryptographer.Encrypt(CurrentPassword.Text.Trim(), "SampleKey");
+            string encryptmycurrentpassword = SSTCryptographer.Hash(CurrentPassword.Text.Trim(), User.Identity.Name);
             string sql = "SELECT UserName, Hash FROM [User] where UserName =@username and Hash=@hash";
             SqlCommand myCommand = new SqlCommand(sql, myConnection);
             myCommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name.ToString();
@@ -66,9 +66,9 @@ public class Change_Pasword2 : System.Web.UI.Page
                 string dbpassword = "SELECT hash FROM [User] where UserName =@username";
                 SqlCommand pwdcommand = new SqlCommand(dbpassword, myConnection);
                 pwdcommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name.ToString();
-                string pass = SSTCryptographer.Decrypt(pwdcommand.ExecuteScalar().ToString(), "SampleKey");
+                string pass = pwdcommand.ExecuteScalar().ToString();
 
-                if (pass == CurrentPassword.Text)
+                if (pass == encryptmycurrentpassword)
                 {
                     bool validpasswordlengthresult = PasswordRequirement.validpasswordlength(NewPassword.Text);
                     int minlength = PasswordRequirement.getpasswordlength(NewPassword.Text);
@@ -116,7 +116,7 @@ public class Change_Pasword2 : System.Web.UI.Page
                                     string minPreviousPasswordNumber = "Select MinPastPassword from GlobalSetting";
                                     SqlCommand minPreviousPasswordNumberCommand = new SqlCommand(minPreviousPasswordNumber, myConnection);
 
-                                    NewPassword.Text = SSTCryptographer.Encrypt(NewPassword.Text, "SampleKey");
+                                    NewPassword.Text = SSTCryptographer.Hash(NewPassword.Text, User.Identity.Name);
                                     string historysql = "SELECT  changeDate, userName, hash, hash2 FROM (SELECT TOP (@top";
                                     historysql += ") changeDate, userName, hash, hash2 FROM PasswordHistory WHERE userName =@username ORDER BY changeDate DESC) AS temp1 WHERE hash =@hash";
                                     SqlCommand LastchangeDateCommand = new SqlCommand(historysql, myConnection);
@@ -146,7 +146,7 @@ public class Change_Pasword2 : System.Web.UI.Page
                                         hash.Value = NewPassword.Text.ToString();
                                         UpdatePasswordHistory.Parameters.Add(hash);
 
-                                        ConfirmPassword.Text = SSTCryptographer.Encrypt(ConfirmPassword.Text, "SampleKey");
+                                        ConfirmPassword.Text = SSTCryptographer.Hash(ConfirmPassword.Text, User.Identity.Name);
                                         SqlParameter hash2 = new SqlParameter("@hash2", SqlDbType.VarChar);
                                         hash2.Value = ConfirmPassword.Text.ToString();
                                         UpdatePasswordHistory.Parameters.Add(hash2);

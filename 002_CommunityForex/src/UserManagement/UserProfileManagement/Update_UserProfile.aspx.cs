@@ -71,7 +71,7 @@ public class UserManagement : System.Web.UI.Page
             if (!check)
             {
                 string conn = System.Configuration.ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
-                SqlConnection myConnection = new SqlConnection(conn);
+                using SqlConnection myConnection = new SqlConnection(conn);
                 string sql = "SELECT UserName, FirstName, LastName, Contact,LastLoginDate, EmailAddress, Nationality, Occupation, Company, AccountAmount, ReferalCode FROM [User] where UserName =@username";
                 SqlCommand myCommand = new SqlCommand(sql, myConnection);
                 myCommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name.ToString();

@@ -4,38 +4,18 @@ using System.Text;
 
 namespace SSTCryptography
 {
-    // Encrypts the passwords kept in [User] and PasswordHistory.
-    // The same text and key always give the same cipher text, so a password can be looked up by its Hash.
+    // Hashes the passwords kept in [User] and PasswordHistory one way (PBKDF2), salted with the user's name.
+    // The same password of the same user always gives the same Hash, so a password can be looked up by its Hash;
+    // the same password of two users gives two.
     public class SSTCryptographer
     {
-        public static string Encrypt(string text, string key)
+        public static string Hash(string text, string userName)
         {
-            byte[] data = Encoding.UTF8.GetBytes(text);
-            using (TripleDESCryptoServiceProvider des = CreateProvider(key))
+            byte[] salt = Encoding.UTF8.GetBytes("CommunityForex:" + userName.Trim().ToLowerInvariant());
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(text, salt, 10000, HashAlgorithmName.SHA256))
             {
-                return Convert.ToBase64String(des.CreateEncryptor().TransformFinalBlock(data, 0, data.Length));
+                return Convert.ToBase64String(pbkdf2.GetBytes(32));
             }
-        }
-
-        public static string Decrypt(string text, string key)
-        {
-            byte[] data = Convert.FromBase64String(text);
-            using (TripleDESCryptoServiceProvider des = CreateProvider(key))
-            {
-                return Encoding.UTF8.GetString(des.CreateDecryptor().TransformFinalBlock(data, 0, data.Length));
-            }
-        }
-
-        private static TripleDESCryptoServiceProvider CreateProvider(string key)
-        {
-            TripleDESCryptoServiceProvider des = new TripleDESCryptoServiceProvider();
-            using (MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider())
-            {
-                des.Key = md5.ComputeHash(Encoding.UTF8.GetBytes(key));
-            }
-            des.Mode = CipherMode.ECB;
-            des.Padding = PaddingMode.PKCS7;
-            return des;
         }
     }
 }

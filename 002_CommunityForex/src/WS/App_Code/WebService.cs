@@ -75,6 +75,8 @@ public class WebService : System.Web.Services.WebService {
                 throw se;
             } catch (Exception e) {
                 throw e;
+            } finally {
+                CloseConnection();
             }
         }
         return myDataSet;
@@ -141,6 +143,8 @@ public class WebService : System.Web.Services.WebService {
             throw se;
         } catch (Exception e) {
             throw e;
+        } finally {
+            CloseConnection();
         }
 
         return myDataSet;
@@ -223,6 +227,8 @@ public class WebService : System.Web.Services.WebService {
                 throw se;
             } catch (Exception e) {
                 throw e;
+            } finally {
+                CloseConnection();
             }
         }
         return myDataSet;
@@ -251,6 +257,8 @@ public class WebService : System.Web.Services.WebService {
             throw se;
         } catch (Exception e) {
             throw e;
+        } finally {
+            CloseConnection();
         }
         return myDataSet;
     }
@@ -349,6 +357,8 @@ public class WebService : System.Web.Services.WebService {
             throw se;
         } catch (Exception e) {
             throw e;
+        } finally {
+            CloseConnection();
         }
         return myDataSet;
     }
@@ -388,6 +398,8 @@ public class WebService : System.Web.Services.WebService {
             throw se;
         } catch (Exception e) {
             throw e;
+        } finally {
+            CloseConnection();
         }
         return myDataSet;
     }
@@ -458,10 +470,13 @@ public class WebService : System.Web.Services.WebService {
         mySqlCommand.CommandType = CommandType.Text;
         mySqlCommand.Parameters.AddWithValue("@GameId", gameID);
         OpenConnection();
-        DateTime date = (DateTime)mySqlCommand.ExecuteScalar();
-        string dt = date.ToShortDateString();
-        CloseConnection();
-        return dt;
+        try {
+            DateTime date = (DateTime)mySqlCommand.ExecuteScalar();
+            string dt = date.ToShortDateString();
+            return dt;
+        } finally {
+            CloseConnection();
+        }
     }
 
 }
