@@ -1,6 +1,7 @@
 // Stand-in for SQL Server used by Community Forex: a small TDS 7.4 server that hands every request to MariaDB.
 // Written from the MS-TDS specification: PRELOGIN (no encryption), LOGIN7, SQL batches, RPC (sp_executesql and
-// stored procedures), ATTENTION, transaction manager requests (begin, commit, rollback). Results are buffered and sent as COLMETADATA/ROW/DONE tokens.
+// stored procedures), ATTENTION, transaction manager requests (begin, commit, rollback). Results are buffered
+// and sent as COLMETADATA/ROW/DONE tokens.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;

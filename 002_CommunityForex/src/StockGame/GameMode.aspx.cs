@@ -106,7 +106,6 @@ public class GameMode : System.Web.UI.Page
     }
     protected void Button1_Click(object sender, EventArgs e)
     {
-        int gameUser = 0;
         string conn = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
         SqlConnection myConnection = new SqlConnection(conn);
         string queryString = "Insert into [GameUsers] (UserName,GameID) values (@username , @gameid)";
@@ -136,7 +135,6 @@ public class GameMode : System.Web.UI.Page
                 }
                 else
                 {
-                    gameUser = Gamealloweduser - 1;
                     String setString1 = "Update [Game] set Gamealloweduser = Gamealloweduser - 1 where GameID=@gameid";
                     SqlCommand queryCommand = new SqlCommand(queryString, myConnection);
                     queryCommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name;
@@ -158,7 +156,6 @@ public class GameMode : System.Web.UI.Page
             }
             else if (Button1.Text.Equals("Leave"))
             {
-                gameUser = Gamealloweduser + 1 ;
                 String setString2 = "Update [Game] set Gamealloweduser = Gamealloweduser + 1 where GameID=@gameid";
                 SqlCommand delCommand = new SqlCommand(delqueryString, myConnection);
                 delCommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name;

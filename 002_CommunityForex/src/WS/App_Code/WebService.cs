@@ -70,7 +70,6 @@ public class WebService : System.Web.Services.WebService {
                 myDataSet = new DataSet();
                 OpenConnection();
                 mySqlDataAdapter.Fill(myDataSet, "data");
-                CloseConnection();
             } catch (SqlException se) {
                 throw se;
             } catch (Exception e) {
@@ -137,7 +136,6 @@ public class WebService : System.Web.Services.WebService {
             OpenConnection();
 
             mySqlDataAdapter.Fill(myDataSet, "data");
-            CloseConnection();
 
         } catch (SqlException se) {
             throw se;
@@ -221,7 +219,6 @@ public class WebService : System.Web.Services.WebService {
                 OpenConnection();
 
                 mySqlDataAdapter.Fill(myDataSet, "sharegraph");
-                CloseConnection();
 
             } catch (SqlException se) {
                 throw se;
@@ -251,7 +248,6 @@ public class WebService : System.Web.Services.WebService {
             OpenConnection();
 
             mySqlDataAdapter.Fill(myDataSet, "dates");
-            CloseConnection();
 
         } catch (SqlException se) {
             throw se;
@@ -351,7 +347,6 @@ public class WebService : System.Web.Services.WebService {
             OpenConnection();
 
             mySqlDataAdapter.Fill(myDataSet, "transaction");
-            CloseConnection();
 
         } catch (SqlException se) {
             throw se;
@@ -393,7 +388,6 @@ public class WebService : System.Web.Services.WebService {
             OpenConnection();
 
             mySqlDataAdapter.Fill(myDataSet, "marketvalue");
-            CloseConnection();
         } catch (SqlException se) {
             throw se;
         } catch (Exception e) {
