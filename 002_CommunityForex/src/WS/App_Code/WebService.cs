@@ -447,8 +447,11 @@ public class WebService : System.Web.Services.WebService {
         mySqlDataAdapter.SelectCommand = mySqlCommand;
         myDataSet = new DataSet();
         OpenConnection();
-        mySqlDataAdapter.Fill(myDataSet, "marketvalue");
-        CloseConnection();
+        try {
+            mySqlDataAdapter.Fill(myDataSet, "marketvalue");
+        } finally {
+            CloseConnection();
+        }
 
         return myDataSet.Tables["marketvalue"];
     }
