@@ -8,7 +8,7 @@ if [ -n "$missing" ]; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q $missing
 fi
-if [ -f "$top/002_CommunityForex/src/package.json" ]; then
-    (cd "$top/002_CommunityForex/src" && npm install --no-audit --no-fund)
+if [ -f "$top/CommunityForex/src/package.json" ]; then
+    (cd "$top/CommunityForex/src" && npm install --no-audit --no-fund)
 fi
 dotnet build "$top/CommunityForex.slnx"

@@ -3,5 +3,5 @@
 set -eu
 top=$(cd "$(dirname "$0")" && pwd)
 bash "$top/setup.sh"
-bash "$top/002_CommunityForex/run-site.sh"
+bash "$top/CommunityForex/run-site.sh"
 dotnet test "$top/CommunityForex.slnx" --no-build

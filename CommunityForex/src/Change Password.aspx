@@ -1,4 +1,4 @@
-<%@ Page Title="Change Password" Language="C#" MasterPageFile="~/Site.master" CodeBehind="UserManagement/Change_Password/Change_Pasword.aspx.cs" Inherits="Change_Pasword2" %>
+<%@ Page Title="Change Password" Language="C#" MasterPageFile="~/Site.master" CodeBehind="Change_Pasword.aspx.cs" Inherits="Change_Pasword2" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <h2>Change Password</h2>
     <table>

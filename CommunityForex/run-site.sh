@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the web site at http://127.0.0.1:${SITE_PORT:-8080}/ : the stand-ins from stubs/ (if not running),
-# then mono-fastcgi-server4 serving 002_CommunityForex/src behind nginx. Build it first (setup.sh).
+# then mono-fastcgi-server4 serving CommunityForex/src behind nginx. Build it first (setup.sh).
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
 top=$(dirname "$here")

@@ -1,4 +1,4 @@
-<%@ Page Title="Game" Language="C#" MasterPageFile="~/Site.master" CodeBehind="StockGame/GameMode.aspx.cs" Inherits="GameMode" %>
+<%@ Page Title="Game" Language="C#" MasterPageFile="~/Site.master" CodeBehind="GameMode.aspx.cs" Inherits="GameMode" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <h2><asp:Label ID="Label1" runat="server" Text="Game Mode" /></h2>
     <asp:Panel ID="Panel1" runat="server">

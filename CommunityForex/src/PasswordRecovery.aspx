@@ -1,4 +1,4 @@
-<%@ Page Title="Recover your account" Language="C#" MasterPageFile="~/Site.master" CodeBehind="Community_Forex/Web/PasswordRecovery.aspx.cs" Inherits="PasswordRecovery" %>
+<%@ Page Title="Recover your account" Language="C#" MasterPageFile="~/Site.master" CodeBehind="PasswordRecovery.aspx.cs" Inherits="PasswordRecovery" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <h2>Recover your account</h2>
     <p>Enter the email address you registered with; your user name and a new password will be mailed to it.</p>

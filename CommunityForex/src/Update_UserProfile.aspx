@@ -1,4 +1,4 @@
-<%@ Page Title="Update Profile" Language="C#" MasterPageFile="~/Site.master" CodeBehind="UserManagement/UserProfileManagement/Update_UserProfile.aspx.cs" Inherits="UserManagement" %>
+<%@ Page Title="Update Profile" Language="C#" MasterPageFile="~/Site.master" CodeBehind="Update_UserProfile.aspx.cs" Inherits="UserManagement" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <h2><asp:Label ID="Label7" runat="server" Text="Update Profile" /></h2>
     <table>

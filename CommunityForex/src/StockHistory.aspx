@@ -1,4 +1,4 @@
-<%@ Page Title="Stock History" Language="C#" MasterPageFile="~/Site.master" CodeBehind="Community_Forex/Web/StockHistory.aspx.cs" Inherits="StockHistory" %>
+<%@ Page Title="Stock History" Language="C#" MasterPageFile="~/Site.master" CodeBehind="StockHistory.aspx.cs" Inherits="StockHistory" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <h2>Stock History</h2>
     <p>Game date: <span id="gameDate"></span></p>

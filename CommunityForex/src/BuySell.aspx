@@ -1,4 +1,4 @@
-<%@ Page Title="Buy / Sell" Language="C#" MasterPageFile="~/Site.master" CodeBehind="Stock_Market_Project_S7_2/BuySell.aspx.cs" Inherits="BuySell" %>
+<%@ Page Title="Buy / Sell" Language="C#" MasterPageFile="~/Site.master" CodeBehind="BuySell.aspx.cs" Inherits="BuySell" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <asp:ScriptManager ID="ScriptManager1" runat="server" />
     <h2>Buy / Sell</h2>

@@ -1,4 +1,4 @@
-<%@ Page Title="Leadership Board" Language="C#" MasterPageFile="~/Site.master" CodeBehind="Community_Forex/Web/LeadershipBoard.aspx.cs" Inherits="LeadershipBoard" %>
+<%@ Page Title="Leadership Board" Language="C#" MasterPageFile="~/Site.master" CodeBehind="LeadershipBoard.aspx.cs" Inherits="LeadershipBoard" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <h2>Leadership Board</h2>
     <p>The players of your game, by net worth: cash plus the shares held at the game's current prices.</p>

@@ -1,4 +1,4 @@
-<%@ Page Title="My Profile" Language="C#" MasterPageFile="~/Site.master" CodeBehind="Community_Forex/Web/UserProfile.aspx.cs" Inherits="UserProfile" %>
+<%@ Page Title="My Profile" Language="C#" MasterPageFile="~/Site.master" CodeBehind="UserProfile.aspx.cs" Inherits="UserProfile" %>
 <asp:Content ID="BodyContent" ContentPlaceHolderID="MainContent" runat="server">
     <h2>My Profile</h2>
     <table>
