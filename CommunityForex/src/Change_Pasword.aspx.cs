@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Configuration;
 using System.Web;
-using System.Web.Profile;
 using System.Web.Security;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -24,18 +23,6 @@ public class Change_Pasword2 : System.Web.UI.Page
     protected CompareValidator CompareValidator1;
     protected RequiredFieldValidator RequiredFieldValidator3;
     protected Button btnSubmit;
-
-    #region Web Properties
-
-    protected ASP.global_asax ApplicationInstance
-    {
-        get { return this.Context.ApplicationInstance as ASP.global_asax; }
-    }
-    protected DefaultProfile Profile
-    {
-        get { return this.Context.Profile as DefaultProfile; }
-    }
-    #endregion
 
     protected void Page_Load(object sender, EventArgs e)
     {

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Configuration;
 using System.Web;
-using System.Web.Profile;
 using System.Web.Security;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -20,19 +19,6 @@ public class GameMode : System.Web.UI.Page
     protected Button Button1;
     protected Label lblGameModeMessage;
     protected Panel Panel1;
-
-    #region Web Properties
-
-    protected ASP.global_asax ApplicationInstance
-    {
-        get { return this.Context.ApplicationInstance as ASP.global_asax; }
-    }
-    protected DefaultProfile Profile
-    {
-        get { return this.Context.Profile as DefaultProfile; }
-    }
-
-    #endregion
 
     protected void Page_Load(object sender, EventArgs e)
     {

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Configuration;
 using System.Web;
-using System.Web.Profile;
 using System.Web.Security;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -44,19 +43,6 @@ public class UserManagement : System.Web.UI.Page
     protected LinkButton LinkButton1;
     protected HyperLink AdminHyperLink1;
     protected Button Button1;
-
-    #region Web Properties
-
-    protected ASP.global_asax ApplicationInstance
-    {
-        get { return this.Context.ApplicationInstance as ASP.global_asax; }
-    }
-    protected DefaultProfile Profile
-    {
-        get { return this.Context.Profile as DefaultProfile; }
-    }
-
-    #endregion
 
     protected void Page_Load(object sender, EventArgs e)
     {
