@@ -26,8 +26,7 @@ public class Change_Pasword2 : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        bool check = HttpContext.Current.Request.IsAuthenticated;
-        if (!check)
+        if (!HttpContext.Current.Request.IsAuthenticated)
         {
             Response.Redirect("~/login.aspx");
         }

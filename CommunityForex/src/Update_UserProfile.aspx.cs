@@ -46,15 +46,13 @@ public class UserManagement : System.Web.UI.Page
 
     protected void Page_Load(object sender, EventArgs e)
     {
-        bool check = HttpContext.Current.Request.IsAuthenticated;
-        if (!check)
+        if (!HttpContext.Current.Request.IsAuthenticated)
         {
             Response.Redirect("~/login.aspx");
         }
         else
         {
-            check = this.Page.IsPostBack;
-            if (!check)
+            if (!Page.IsPostBack)
             {
                 string conn = System.Configuration.ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
                 using SqlConnection myConnection = new SqlConnection(conn);
