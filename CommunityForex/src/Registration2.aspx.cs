@@ -78,7 +78,12 @@ public partial class Registration2 : System.Web.UI.Page
                         uReader.Close();
                         String newUserSQL = "INSERT INTO [User] (UserName,FirstName,lastname,hash,hash2,emailaddress,contact,nationality,occupation,company,AccountAmount) values (@UserName,@FirstName,@LastName,@hash,@hash2,@emailaddress,@contact,@nationality,@occupation,@company,@accountamount)";
                         String newPassHistory = "INSERT INTO [PasswordHistory] (UserName,changeDate,hash,hash2) values (@UserName,@changeDate,@hash,@hash2)";
-                        String newReferalCode = "UPDATE\r\n                                            [User]\r\n                                            SET\r\n                                            AccountAmount = (AccountAmount + (SELECT ReferalAmount FROM GlobalSetting))\r\n                                            WHERE\r\n                                            ReferalCode = @ReferalCode\r\n                                            ";
+                        String newReferalCode = @"UPDATE
+                                            [User]
+                                            SET
+                                            AccountAmount = (AccountAmount + (SELECT ReferalAmount FROM GlobalSetting))
+                                            WHERE
+                                            ReferalCode = @ReferalCode";
                         String GetStartingAmt = "Select Initialamount from [GlobalSetting]";
                         SqlCommand cmdUser = new SqlCommand(newUserSQL, DatabaseConnection);
                         SqlCommand newHistory = new SqlCommand(newPassHistory, DatabaseConnection);

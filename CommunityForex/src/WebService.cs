@@ -460,8 +460,13 @@ public class WebService : System.Web.Services.WebService {
     public string CheckStock(string gameID) {
         mySqlConnection = new SqlConnection(GetConnectionString());
         mySqlCommand = mySqlConnection.CreateCommand();
-        mySqlCommand.CommandText =
-      "\t\r\n        SELECT\r\n\t    GameElapsedDate \r\n\t    from\r\n\t    Game\r\n\t    where\r\n\t    GameID=@GameID";
+        mySqlCommand.CommandText = @"
+            SELECT
+            GameElapsedDate
+            from
+            Game
+            where
+            GameID=@GameID";
 
 
         mySqlCommand.CommandType = CommandType.Text;
