@@ -40,11 +40,11 @@ public class Change_Pasword2 : System.Web.UI.Page
         try
         {
             myConnection.Open();
-            string encryptmycurrentpassword = SSTCryptographer.Hash(CurrentPassword.Text.Trim(), User.Identity.Name);
+            string hashmycurrentpassword = SSTCryptographer.Hash(CurrentPassword.Text.Trim(), User.Identity.Name);
             string sql = "SELECT UserName, Hash FROM [User] where UserName =@username and Hash=@hash";
             SqlCommand myCommand = new SqlCommand(sql, myConnection);
             myCommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name.ToString();
-            myCommand.Parameters.Add("@hash", SqlDbType.VarChar).Value = (object)encryptmycurrentpassword ?? DBNull.Value;
+            myCommand.Parameters.Add("@hash", SqlDbType.VarChar).Value = (object)hashmycurrentpassword ?? DBNull.Value;
             SqlDataReader myReader = myCommand.ExecuteReader();
             if (myReader.HasRows == true)
             {
@@ -54,7 +54,7 @@ public class Change_Pasword2 : System.Web.UI.Page
                 pwdcommand.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name.ToString();
                 string pass = pwdcommand.ExecuteScalar().ToString();
 
-                if (pass == encryptmycurrentpassword)
+                if (pass == hashmycurrentpassword)
                 {
                     bool validpasswordlengthresult = PasswordRequirement.validpasswordlength(NewPassword.Text);
                     int minlength = PasswordRequirement.getpasswordlength(NewPassword.Text);

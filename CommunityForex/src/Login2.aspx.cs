@@ -103,11 +103,11 @@ public partial class Login2 : System.Web.UI.Page
 
         SqlParameter SqlParameterUserName = new SqlParameter("@UserName", SqlDbType.VarChar);
 
-        SqlParameter mySqlParameterUsername = new SqlParameter("@IsAccountLocked", SqlDbType.Bit);
+        SqlParameter mySqlParameterAccountLocked = new SqlParameter("@IsAccountLocked", SqlDbType.Bit);
         SqlParameterUserName.Value = Login1.UserName;
-        mySqlParameterUsername.Value = true;
+        mySqlParameterAccountLocked.Value = true;
         mycmdlock.Parameters.Add(SqlParameterUserName);
-        mycmdlock.Parameters.Add(mySqlParameterUsername);
+        mycmdlock.Parameters.Add(mySqlParameterAccountLocked);
         SqlDataReader mydrlock = mycmdlock.ExecuteReader();
 
         if (mydrlock.HasRows)
@@ -189,7 +189,7 @@ public partial class Login2 : System.Web.UI.Page
                 if (!mydr.HasRows)
                 {
                     mydr.Close();
-                    //SThis is how to read your password's hash from database
+                    //This is how to read your password's hash from database
                     String PasswordFromDatabase = mycmdPass.ExecuteScalar().ToString();
 
                     //This is how to check the password
@@ -200,9 +200,9 @@ public partial class Login2 : System.Web.UI.Page
                         {
                             string strCheckSelect2 = "Update [User] set LastLoginDate=@updatelogintime, LoginErrors=0 where UserName=@UserName";
                             SqlCommand cmd = new SqlCommand(strCheckSelect2, myConn);
-                            SqlParameter SqlParameterUsername2 = new SqlParameter("@updatelogintime", SqlDbType.DateTime);
-                            SqlParameterUsername2.Value = DateTime.Now;
-                            cmd.Parameters.Add(SqlParameterUsername2);
+                            SqlParameter SqlParameterLoginTime = new SqlParameter("@updatelogintime", SqlDbType.DateTime);
+                            SqlParameterLoginTime.Value = DateTime.Now;
+                            cmd.Parameters.Add(SqlParameterLoginTime);
                             cmd.Parameters.AddWithValue("@UserName", username);
 
                             mydr.Close();
@@ -235,9 +235,9 @@ public partial class Login2 : System.Web.UI.Page
                         {
                             string strCheckSelect2 = "Update [User] set LastLoginDate=@updatelogintime, LoginErrors=0 where UserName=@UserName";
                             SqlCommand cmd = new SqlCommand(strCheckSelect2, myConn);
-                            SqlParameter SqlParameterUsername2 = new SqlParameter("@updatelogintime", SqlDbType.DateTime);
-                            SqlParameterUsername2.Value = DateTime.Now;
-                            cmd.Parameters.Add(SqlParameterUsername2);
+                            SqlParameter SqlParameterLoginTime = new SqlParameter("@updatelogintime", SqlDbType.DateTime);
+                            SqlParameterLoginTime.Value = DateTime.Now;
+                            cmd.Parameters.Add(SqlParameterLoginTime);
                             cmd.Parameters.AddWithValue("@UserName", username);
 
                             mydr.Close();

@@ -103,10 +103,10 @@ public partial class PasswordRecovery : System.Web.UI.Page
                 datechange.Value = DateTime.Now;
                 hCommand.Parameters.Add(datechange);
 
-                String encryptedPassword = SSTCryptographer.Hash(RandomPassword, ds.Tables[0].Rows[0]["Username"].ToString());
+                String hashedPassword = SSTCryptographer.Hash(RandomPassword, ds.Tables[0].Rows[0]["Username"].ToString());
 
                 SqlParameter pass = new SqlParameter("@hash2", System.Data.SqlDbType.VarChar);
-                pass.Value = encryptedPassword;
+                pass.Value = hashedPassword;
                 hCommand.Parameters.Add(pass);
 
                 // the new password waits in hash2 until the link in the mail is opened
@@ -114,11 +114,11 @@ public partial class PasswordRecovery : System.Web.UI.Page
                     + " where UserName=@UserName";
 
                 SqlCommand DatabaseCommand2 = new SqlCommand(strSQL2, DatabaseConnection);
-                DatabaseCommand2.Parameters.AddWithValue("@hash2", encryptedPassword);
+                DatabaseCommand2.Parameters.AddWithValue("@hash2", hashedPassword);
                 DatabaseCommand2.Parameters.AddWithValue("@UserName", ds.Tables[0].Rows[0]["Username"].ToString());
 
                 SqlParameter encPass = new SqlParameter("@hash", System.Data.SqlDbType.VarChar);
-                encPass.Value = encryptedPassword;
+                encPass.Value = hashedPassword;
                 hCommand.Parameters.Add(encPass);
 
                 DatabaseConnection.Open();

@@ -78,7 +78,7 @@ public partial class Registration2 : System.Web.UI.Page
                         uReader.Close();
                         String newUserSQL = "INSERT INTO [User] (UserName,FirstName,lastname,hash,hash2,emailaddress,contact,nationality,occupation,company,AccountAmount) values (@UserName,@FirstName,@LastName,@hash,@hash2,@emailaddress,@contact,@nationality,@occupation,@company,@accountamount)";
                         String newPassHistory = "INSERT INTO [PasswordHistory] (UserName,changeDate,hash,hash2) values (@UserName,@changeDate,@hash,@hash2)";
-                        String newReferalCode = @"UPDATE
+                        String referalBonusSQL = @"UPDATE
                                             [User]
                                             SET
                                             AccountAmount = (AccountAmount + (SELECT ReferalAmount FROM GlobalSetting))
@@ -89,7 +89,7 @@ public partial class Registration2 : System.Web.UI.Page
                         SqlCommand newHistory = new SqlCommand(newPassHistory, DatabaseConnection);
                         SqlCommand getBalance = new SqlCommand(GetStartingAmt, DatabaseConnection);
 
-                        SqlCommand UpdateBalance = new SqlCommand(newReferalCode, DatabaseConnection);
+                        SqlCommand UpdateBalance = new SqlCommand(referalBonusSQL, DatabaseConnection);
                         String getStringBalance = getBalance.ExecuteScalar().ToString();
                         int startAmt = Convert.ToInt32(getStringBalance);
 
