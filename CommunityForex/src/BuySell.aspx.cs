@@ -497,7 +497,7 @@ public partial class BuySell : System.Web.UI.Page
             }
             conn.Close();
 
-            string current_shareSymbol = (string)ShareCompanyDropdown.SelectedValue;
+            string current_shareSymbol = ShareCompanyDropdown.SelectedValue;
             lblRates.Text = Convert.ToString(getRates(current_gameid, current_shareSymbol));
         }
     }

@@ -101,13 +101,13 @@ public partial class Contact_Us : System.Web.UI.Page
     // This function used to send an email to the admin.
     protected void sendmail()
     {
-        using SmtpClient objSmptClient = new SmtpClient();
+        using SmtpClient objSmtpClient = new SmtpClient();
         using MailMessage objMail = new MailMessage();
         MailAddress from = new MailAddress("admin@contact.example");
 
-        objSmptClient.Host = "smtp.live.com";
-        objSmptClient.EnableSsl = true;
-        objSmptClient.Port = 587;
+        objSmtpClient.Host = "smtp.live.com";
+        objSmtpClient.EnableSsl = true;
+        objSmtpClient.Port = 587;
 
 
         objMail.From = from;     // Add from address
@@ -121,12 +121,12 @@ public partial class Contact_Us : System.Web.UI.Page
         objMail.Body = objMail.Body + "Description: " + txtDescription.Text + "\n";         // Add description for the email
         objMail.Body = objMail.Body + "Email: " + txtEmail.Text + "\n";      // Add Email for the email
 
-        objSmptClient.DeliveryMethod = SmtpDeliveryMethod.Network;
+        objSmtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
 
-        objSmptClient.Credentials = new System.Net.NetworkCredential("admin@contact.example", ConfigurationManager.AppSettings["ContactMailPassword"]);
+        objSmtpClient.Credentials = new System.Net.NetworkCredential("admin@contact.example", ConfigurationManager.AppSettings["ContactMailPassword"]);
 
 
-        objSmptClient.Send(objMail);
+        objSmtpClient.Send(objMail);
 
     }
 }

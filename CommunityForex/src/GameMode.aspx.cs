@@ -39,8 +39,8 @@ public class GameMode : System.Web.UI.Page
             SqlCommand check1Command = new SqlCommand(check1, myConnection);
             check1Command.Parameters.Add("@username", SqlDbType.VarChar).Value = User.Identity.Name;
             DataSet myDataSet = new DataSet();
-            SqlDataAdapter myDataAdatper = new SqlDataAdapter(check1Command);
-            myDataAdatper.Fill(myDataSet);
+            SqlDataAdapter myDataAdapter = new SqlDataAdapter(check1Command);
+            myDataAdapter.Fill(myDataSet);
             try
             {
                 myConnection.Open();

@@ -23,12 +23,12 @@ public partial class LeadershipBoard : System.Web.UI.Page
                 Response.Redirect("~/GameMode.aspx");
             else
             {
-                GetMaketValue((String)Session["GameID"]);
+                GetMarketValue((String)Session["GameID"]);
             }
         }
     }
 
-    public void GetMaketValue(String GameID)
+    public void GetMarketValue(String GameID)
     {
         String strConnString = ConfigurationManager.ConnectionStrings["stockmarketConnectionString"].ConnectionString;
         SqlCommand DatabaseCommand = new SqlCommand();
@@ -42,7 +42,7 @@ public partial class LeadershipBoard : System.Web.UI.Page
         DatabaseCommand.CommandType = CommandType.StoredProcedure;
         DatabaseAdapter.SelectCommand = DatabaseCommand;
         DatabaseConnection.Open();
-        DatabaseAdapter.Fill(DatabaseDataset, "MaketValue");
+        DatabaseAdapter.Fill(DatabaseDataset, "MarketValue");
         DatabaseConnection.Close();
         GridViewLeadershipBoard.DataSource = DatabaseDataset;
         GridViewLeadershipBoard.DataBind();

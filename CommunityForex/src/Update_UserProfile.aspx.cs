@@ -64,8 +64,8 @@ public class UserManagement : System.Web.UI.Page
                 myCommand.ExecuteNonQuery();
 
                 DataSet myDataSet = new DataSet();
-                SqlDataAdapter myDataAdatper = new SqlDataAdapter(myCommand);
-                myDataAdatper.Fill(myDataSet);
+                SqlDataAdapter myDataAdapter = new SqlDataAdapter(myCommand);
+                myDataAdapter.Fill(myDataSet);
 
                 LabelUserName.Text = User.Identity.Name.ToString();
                 TextBoxFirstName.Text = myDataSet.Tables[0].Rows[0]["FirstName"].ToString();

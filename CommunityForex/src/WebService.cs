@@ -364,7 +364,7 @@ public class WebService : System.Web.Services.WebService {
 
         DataSet dataSet = null;
         List<Stock> items = new List<Stock>();
-        dataSet = LoadPieCharData(UserName);
+        dataSet = LoadPieChartData(UserName);
         foreach (DataRow dr in dataSet.Tables["marketvalue"].Rows) {
             Stock item = new Stock();
             item.Name = dr["ShareName"].ToString();
@@ -375,10 +375,10 @@ public class WebService : System.Web.Services.WebService {
         return items;
     }
 
-    private DataSet LoadPieCharData(string userID) {
+    private DataSet LoadPieChartData(string userID) {
         try {
             mySqlCommand = mySqlConnection.CreateCommand();
-            mySqlCommand.CommandText = "GeTCurrentMarketValue";
+            mySqlCommand.CommandText = "GetCurrentMarketValue";
             mySqlCommand.CommandType = CommandType.StoredProcedure;
             mySqlCommand.Parameters.AddWithValue("@UserName", userID);
             mySqlDataAdapter = new SqlDataAdapter();

@@ -268,7 +268,7 @@ BEGIN
   ORDER BY b.TransactionID, x.TransactionID;
 END//
 
-CREATE PROCEDURE GeTCurrentMarketValue(IN UserName VARCHAR(15))
+CREATE PROCEDURE GetCurrentMarketValue(IN UserName VARCHAR(15))
 BEGIN
   SELECT c.ShareName, SUM(c.ShareQuantity * s.CloseValue) AS marketvalue
   FROM UserCurrentStock c
