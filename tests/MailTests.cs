@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// W4 password recovery, W13 FAQ, W14 contact, W15 referral; mails are read from the folder the SMTP stand-in writes.
+// Password recovery, FAQ, contact and referral; mails are read from the folder the SMTP stand-in writes.
 public class MailTests
 {
     private const string Password = "Secret#1x";

@@ -2,7 +2,7 @@ using System.Configuration;
 using System.Data.SqlClient;
 using Xunit;
 
-// The jobs change shared rows (the settings, the games' dates): the tests run one at a time.
+// The tests change shared rows (the settings, the games' dates): they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Reads and sets rows directly, for what a test can't arrange through the pages.

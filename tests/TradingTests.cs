@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
-// The game and trading pages (W8-W12, W16) and the web service (W18), as a player uses them.
+// The game and trading pages, the home page and the web service, as a player uses them.
 public class TradingTests
 {
     private const string Password = "Secret#1x";
