@@ -13,7 +13,6 @@ public partial class Referal : System.Web.UI.Page
 {
     private SqlConnection mySqlConnection;
     private SqlCommand mySqlCommand;
-    private SqlDataAdapter mySqlDataAdapter;
 
     protected void Page_Load(object sender, EventArgs e)
     {
