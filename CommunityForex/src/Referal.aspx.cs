@@ -90,9 +90,6 @@ public partial class Referal : System.Web.UI.Page
                 ReferredBy = rdr["Name"].ToString();
                 ReferalCode = rdr["referalCode"].ToString();
             }
-
-            //Close the Connection to the SQL Database
-            CloseConnection();
         }
         catch (System.Data.SqlClient.SqlException ex)
         {
@@ -104,6 +101,7 @@ public partial class Referal : System.Web.UI.Page
         }
         finally
         {
+            //Close the Connection to the SQL Database
             CloseConnection();
         }
         // Reset page 
