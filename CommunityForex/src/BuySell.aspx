@@ -7,7 +7,7 @@
         <ContentTemplate>
             <asp:Timer ID="Timer1" runat="server" Enabled="false" Interval="5000" />
             <p>Cash on hand: <asp:Label ID="lblCashOnHand" runat="server" />
-                &middot; Shares held: <asp:Label ID="lblFloatingPL" runat="server" />
+                &middot; Floating P/L: <asp:Label ID="lblFloatingPL" runat="server" />
                 &middot; Net worth: <asp:Label ID="lblTotalNetworth" runat="server" /></p>
         </ContentTemplate>
     </asp:UpdatePanel>
